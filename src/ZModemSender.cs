@@ -158,6 +158,9 @@ namespace ELRARIO.FileTransfer
 
             //write out our ZRqinit message 
             Debug.Print("Sending init...");
+            // A ZRINIT the receiver sent before this ZRQINIT would be taken for the reply to it,
+            // or for the end of the file later on, so waiting input is dropped first.
+            purgeline(this.sPort);
             zshhdr(this.sPort, Zmodem.ZRQINIT, ref Zmodem.Txhdr);
             this.zrqinits_sent++;
             if (this.zrqinits_sent == ZRQ_MAX)
@@ -267,10 +270,14 @@ namespace ELRARIO.FileTransfer
                 {
                     Txhdr[ZF0] |= TESCCTL;
                     zshhdr(this.sPort, Zmodem.ZSINIT, ref Txhdr);
+                    // The data subpacket after a hex header carries a CRC-16.
+                    zsdata(this.sPort, ref fname, fname_len, ZCRCW);
                 }
                 else
+                {
                     zsbhdr(this.sPort, Zmodem.ZSINIT, ref Txhdr);
-                ZSDATA(ref fname, fname_len, ZCRCW);
+                    ZSDATA(ref fname, fname_len, ZCRCW);
+                }
 
                 status = zgethdr(this.sPort, ref Zmodem.Rxhdr, 0, ref rxpos);
                 // Any unexpected reply repeats ZSINIT. The loop allows 6 errors in total before
@@ -535,8 +542,8 @@ namespace ELRARIO.FileTransfer
 
                 case ZFIN:
                     // Send 2 Os and be done
-                    sPort.WriteByte((byte)'O');
-                    sPort.WriteByte((byte)'O');
+                    sPort.Write("O");
+                    sPort.Write("O");
                     return 0;
             }
             return -1;

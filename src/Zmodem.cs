@@ -42,10 +42,10 @@ namespace ELRARIO.FileTransfer
 			switch(state)
 			{
 				case STATES.INIT:
-					// The session gives up once ZRQ_MAX polls have gone unanswered by ZRQINIT, or
-					// once ZRQ_MAX ZRQINITs have been received.
+					// The session gives up, ending with false, once ZRQ_MAX polls have gone unanswered
+					// by ZRQINIT, or once ZRQ_MAX ZRQINITs have been received, while waiting for one file.
 					if (((init_loops - zrqinits_received) >= ZRQ_MAX) || (zrqinits_received >= ZRQ_MAX)) {
-						goto default;
+						return false;
 					}
 
 					if (pollOnNext) 
@@ -94,6 +94,7 @@ namespace ELRARIO.FileTransfer
 								nbytes = 0;
 								if (zrdata(sPort,ref rxbuff,ref nbytes) == GOTCRCW)
 								{
+									init_loops = zrqinits_received = 0;
 									state = STATES.RECVFILE;
 									return(true);
 								}

@@ -1,0 +1,19 @@
+// Stand-in for the .NET Micro Framework device runtime (Microsoft.SPOT), which is not
+// available off the device. Debug.Print writes its text to the console, and
+// Microsoft.SPOT.IO is only here because the library names it in a using directive.
+using System;
+
+namespace Microsoft.SPOT
+{
+	public static class Debug
+	{
+		public static void Print(string text)
+		{
+			Console.WriteLine(text);
+		}
+	}
+}
+
+namespace Microsoft.SPOT.IO
+{
+}
