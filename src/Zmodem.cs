@@ -289,9 +289,8 @@ nxthdr:
 								return ERROR;
 							}
 							Debug.Print("rzfile(): dumping buffer and sending new ZRPOS.");
-							// This may require modification wth changes to
-							// the underlying serial port library.
-							sPort.DiscardInBuffer();
+							// Drops what the port holds and what the base has already read of it.
+							purgeline(sPort);
 							zmputs(ref Attn);
 							goto again;
 							
@@ -676,6 +675,22 @@ nxthdr:
 			
 			try
 			{
+				string f = Path.GetDirectoryName(zm.fname);
+			
+				// need to first test f. if f has a length of 0 then current dir is being used so don't try and create a new absolute path!
+
+				if(f.Length > 0 && !Directory.Exists(f))
+				{
+					Directory.CreateDirectory(f);
+				}
+			}
+			catch
+			{
+				Debug.Print("processZfileInfo(): Cannot Create Directory for file, "+zm.fname+ " \r \n");
+			}
+			
+			try
+			{
 				// do_crc_check can leave fs open, so a stream that is already open is reused
 				// rather than opened a second time.
 				if(zm.fs == null)
@@ -746,22 +761,6 @@ nxthdr:
 				{
 					zm.bytes_skipped = 0;
 				}
-			}
-			
-			try
-			{
-				string f = Path.GetDirectoryName(zm.fname);
-			
-				// need to first test f. if f has a length of 0 then current dir is being used so don't try and create a new absolute path!
-
-				if(f.Length > 0 && !Directory.Exists(f))
-				{
-					Directory.CreateDirectory(f);
-				}
-			}
-			catch
-			{
-				Debug.Print("processZfileInfo(): Cannot Create Directory for file, "+zm.fname+ " \r \n");
 			}
 			
 			if (zm.fs == null)
