@@ -463,9 +463,9 @@ nxthdr:
 
 			Debug.Print("GOT FLAGS: [" + sb.ToString()+"]\r\n");
 
-			// With no second zero byte only the name is known, and the size and other fields keep
-			// their old values.
-			if(l2 <= 0)
+			// With nothing between the name's zero byte and the next one only the name is known,
+			// and the size and other fields keep their old values.
+			if(l2 <= l + 1)
 				return 0;
 
 			try
