@@ -39,6 +39,8 @@ namespace ELRARIO.FileTransfer
 		
 		public bool doTasks()
 		{
+			// Each wait for a header lasts Timeout seconds, or has no limit with DisableTimeouts.
+			Rxtimeout = DisableTimeouts ? -1 : zrTimeout * 10;
 			switch(state)
 			{
 				case STATES.INIT:
@@ -395,6 +397,8 @@ nxthdr:
 		{
 			try
 			{
+				// The file ends where the received data ends, so a longer old file leaves no tail.
+				zm.fs.SetLength(zm.fs.Position);
 				zm.fs.Close();
 				zm.fs = null;
 			}
@@ -560,6 +564,7 @@ nxthdr:
 		private int processZFileInfo(ref zfileinfo zm)
 		{
 			openmode = FileMode.OpenOrCreate;
+			zm.bytes_skipped = 0;
 			ThisBinary = !RxASCII || RxBinary;
 			if (Lzmanag > 0)
 				zmanag = Lzmanag;
@@ -648,7 +653,7 @@ nxthdr:
 							break;
 
 						default:
-							if ((zmanag & 31) != ZF1_ZMCHNG)
+							if ((zmanag & 31) != ZF1_ZMCHNG && !renameExistingFiles)
 							{
 								Debug.Print("Skipping: " + zm.fname + ", file exists");
 								return (-1);
@@ -694,7 +699,7 @@ nxthdr:
 				// do_crc_check can leave fs open, so a stream that is already open is reused
 				// rather than opened a second time.
 				if(zm.fs == null)
-					zm.fs = File.Open(zm.fname, openmode, FileAccess.ReadWrite);
+					zm.fs = File.Open(zm.fname, openmode, openmode == FileMode.Append ? FileAccess.Write : FileAccess.ReadWrite);
 			}
 			catch
 			{

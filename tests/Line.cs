@@ -30,8 +30,8 @@ namespace ELRARIO.FileTransfer.Tests
 			return System.IO.Path.Combine(Dir, name);
 		}
 
-		/// <summary>Opens a line to an lrzsz command that runs in workDir.</summary>
-		public SerialPort Lrzsz(string command, string workDir)
+		/// <summary>Opens a line to a command, such as sz or rz, that runs in workDir.</summary>
+		public SerialPort Exec(string command, string workDir)
 		{
 			return Open("EXEC:" + command + ",pty,raw,echo=0", workDir);
 		}

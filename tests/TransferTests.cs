@@ -21,7 +21,7 @@ namespace ELRARIO.FileTransfer.Tests
 			{
 				string file = line.Path("f.bin");
 				File.WriteAllBytes(file, data);
-				ZmodemSender sender = new ZmodemSender(line.Lrzsz(rz, line.Path("rx")), file);
+				ZmodemSender sender = new ZmodemSender(line.Exec(rz, line.Path("rx")), file);
 				line.Drive(sender.doTasks, 60);
 				line.WaitFarEnd(10);
 				Assert.Equal(data, File.ReadAllBytes(line.Path("rx/f.bin")));
@@ -34,7 +34,7 @@ namespace ELRARIO.FileTransfer.Tests
 		/// </summary>
 		internal static ZmodemReceiver ReceiveFromSz(Line line, string sz, bool tryResume, Action<ZmodemReceiver> configure)
 		{
-			SerialPort port = line.Lrzsz("sz " + sz, line.Path("out"));
+			SerialPort port = line.Exec("sz " + sz, line.Path("out"));
 			ZmodemReceiver receiver = new ZmodemReceiver(port, tryResume);
 			receiver.filePrefix = line.Path("in") + "/";
 			if (configure != null)
