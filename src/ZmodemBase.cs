@@ -381,14 +381,12 @@ namespace ELRARIO.FileTransfer
 			byte[] frame = new byte[crc32 ? 9 : 7];
 			for (int i = 0; i < frame.Length; i++)
 			{
-				int c = zdlread(port);
+				int c = zdlreadcrc(port, ref c16, ref c32);
 				if (c < 0)
 					return c;
 				if (c > 0xff)
 					return c == GOTCAN ? ZCAN : ERROR;
 				frame[i] = (byte)c;
-				c32 = CRC.UPDC32(frame[i], c32);
-				c16 = CRC.UPDC16(frame[i], c16);
 			}
 			if (crc32 ? c32 != CRC32_RESIDUE : c16 != 0)
 				return ERROR;
@@ -452,30 +450,38 @@ namespace ELRARIO.FileTransfer
 			bool crc32 = Rxframeind == ZBIN32;
 			uint c32 = 0xFFFFFFFF;
 			ushort c16 = 0;
-			int c, end = 0, crcbytes = crc32 ? 4 : 2;
+			int c, end;
 			nbytes = 0;
-			for (;;)
+			while ((end = zdlreadcrc(port, ref c16, ref c32)) <= 0xff)
 			{
-				if ((c = zdlread(port)) < 0)
-					return c;
-				if (c == GOTCAN)
-					return ZCAN;
-				if (end != 0)
-				{
-					if (c > 0xff)
-						return ERROR;
-				}
-				else if (c > 0xff)
-					end = c;
-				else if (nbytes >= buf.Length)
+				if (end < 0)
+					return end;
+				if (nbytes >= buf.Length)
 					return ERROR;
-				else
-					buf[nbytes++] = (byte)c;
-				c32 = CRC.UPDC32((byte)c, c32);
-				c16 = CRC.UPDC16((byte)c, c16);
-				if (end != 0 && c <= 0xff && --crcbytes == 0)
-					return (crc32 ? c32 == CRC32_RESIDUE : c16 == 0) ? end : ERROR;
+				buf[nbytes++] = (byte)end;
 			}
+			if (end == GOTCAN)
+				return ZCAN;
+			for (int i = crc32 ? 4 : 2; i > 0; i--)
+			{
+				if ((c = zdlreadcrc(port, ref c16, ref c32)) < 0)
+					return c;
+				if (c > 0xff)
+					return c == GOTCAN ? ZCAN : ERROR;
+			}
+			return (crc32 ? c32 == CRC32_RESIDUE : c16 == 0) ? end : ERROR;
+		}
+
+		// zdlread that adds what it read (a frame end as its ZCRCx) to both CRCs.
+		private int zdlreadcrc(SerialPort port, ref ushort c16, ref uint c32)
+		{
+			int c = zdlread(port);
+			if (c >= 0)
+			{
+				c16 = CRC.UPDC16((byte)c, c16);
+				c32 = CRC.UPDC32((byte)c, c32);
+			}
+			return c;
 		}
 
 		// Reads one byte of a frame and undoes its escape. Returns the byte, GOTOR with the
