@@ -68,6 +68,9 @@ namespace ELRARIO.FileTransfer.Tests
 			psi.RedirectStandardOutput = true;
 			psi.RedirectStandardError = true;
 			Process p = Process.Start(psi);
+			// What it prints is read and dropped, so that a full pipe never stops it.
+			p.BeginOutputReadLine();
+			p.BeginErrorReadLine();
 			processes.Add(p);
 			return p;
 		}

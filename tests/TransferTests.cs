@@ -32,7 +32,7 @@ namespace ELRARIO.FileTransfer.Tests
 		/// Sends the files with sz (its options first) from the folder "out" and receives them
 		/// into "in/" with a receiver set up by configure.
 		/// </summary>
-		internal static ZmodemReceiver ReceiveFromSz(Line line, string sz, bool tryResume, Action<ZmodemReceiver> configure)
+		internal static void ReceiveFromSz(Line line, string sz, bool tryResume, Action<ZmodemReceiver> configure)
 		{
 			SerialPort port = line.Exec("sz " + sz, line.Path("out"));
 			ZmodemReceiver receiver = new ZmodemReceiver(port, tryResume);
@@ -40,7 +40,6 @@ namespace ELRARIO.FileTransfer.Tests
 			if (configure != null)
 				configure(receiver);
 			line.Drive(receiver.doTasks, 60);
-			return receiver;
 		}
 
 		[Fact]
