@@ -69,7 +69,7 @@ namespace ELRARIO.FileTransfer
             this.txbuff = new byte[MAX_BLOCK];
             this.rxbuff = new byte[128];
             count = 0;
-            tsStart = DateTime.Now.TimeOfDay;
+            tsStart = new TimeSpan(DateTime.UtcNow.Ticks);
             // This value is replaced with the receiver's advertised buffer size once ZRINIT
             // arrives.
             Rxbuflen = 16384;
@@ -111,6 +111,11 @@ namespace ELRARIO.FileTransfer
             if (this.zrqinits_sent >= ZRQ_MAX)
             {
                 Debug.Print("Too Many Attempts, quitting.");
+                if (fsOpen)
+                {
+                    fs.Close();
+                    fsOpen = false;
+                }
                 return false;
             }
             if (this.inTransfer && !this.allDone)
@@ -147,7 +152,7 @@ namespace ELRARIO.FileTransfer
         {
             // This is rate limiting. If less than 2 seconds have passed since the last ZRQINIT,
             // nothing is sent and -1 tells doTasks to skip waiting for ZRINIT.
-            TimeSpan tsEnd = DateTime.Now.TimeOfDay;
+            TimeSpan tsEnd = new TimeSpan(DateTime.UtcNow.Ticks);
             if (tsEnd - tsStart < tsZRQTimeout)
             {
                 // we haven't waited long enough to retry another zRQ

@@ -163,6 +163,10 @@ namespace ELRARIO.FileTransfer
 			switch(c)
 			{
 				case -1:
+					// The session ends here, so the file is closed with what was written to it.
+					if (zm.fs != null)
+						zm.fs.Close();
+					zm.fs = null;
 					break;
 				case ZSKIP:
 					state=STATES.INIT;
@@ -186,7 +190,7 @@ namespace ELRARIO.FileTransfer
 				return(ZSKIP);
 			}
 
-			if (processZFileInfo(ref zm) == -1) {
+			if (processZFileInfo(ref zm) != 0) {
 				tryzhdrtype = ZSKIP;
 				return (ZSKIP);
 			}
@@ -371,6 +375,7 @@ nxthdr:
 						catch(Exception exc)
 						{ 
 							Debug.Print("Putsec(): writing ascii byte. " + exc.ToString ());
+							return ERROR;
 						}
 					}
 				}
@@ -380,12 +385,12 @@ nxthdr:
 		}
 		
 		private void zmputs (ref byte[] s) {
-			/*  Send character string without padding or parity bit.
-			 *   Processes escapes, but no Pauses.
+			/*  Send character string, up to its zero byte, without padding or parity bit.
+			 *   Each 222 is a pause of one second.
 			 */
 
-			for(int i=0;i<s.Length;i++)
-				if (s[i] == 221 || s[i] == 222){
+			for(int i=0;i<s.Length && s[i] != 0;i++)
+				if (s[i] != 222){
 					sPort.Write (s, i, 1);
 				}
 				else if (s[i] == 222)
@@ -722,6 +727,7 @@ nxthdr:
 						{
 							case -1:
 								zm.fs.Close();
+								zm.fs = null;
 								return (0xc);
 							case 0:	// CRCs don't match
 								update = false;
@@ -750,6 +756,7 @@ nxthdr:
 						catch
 						{
 							zm.fs.Close();
+							zm.fs = null;
 							return (0xc);
 						}
 					}
@@ -864,6 +871,8 @@ nxthdr:
 										return (1);
 									}
 							}
+							// A timeout or any other header ends this wait, and the request is sent again.
+							break;
 						}
 					}
 				}

@@ -51,6 +51,25 @@ namespace ELRARIO.FileTransfer.Tests
 		}
 
 		[Fact]
+		public void CrcCheckOfLocalCopySkipsFileWhenSenderDoesNotAnswer()
+		{
+			using (Line line = new Line())
+			{
+				File.WriteAllBytes(line.Path("f.bin"), TransferTests.EveryByte(3000));
+				Directory.CreateDirectory(line.Path("in"));
+				// An empty copy matches the size that ZmodemSender leaves unsaid, so the CRC is asked for.
+				File.WriteAllBytes(line.Path("in/f.bin"), new byte[0]);
+				SerialPort port;
+				line.Example("send", line.Path("f.bin"), out port);
+				ZmodemReceiver receiver = new ZmodemReceiver(port, false);
+				receiver.filePrefix = line.Path("in") + "/";
+				receiver.LocalManagement = ZmodemReceiver.ManageOpts.CRC;
+				line.Drive(receiver.doTasks, 40);
+				Assert.Empty(File.ReadAllBytes(line.Path("in/f.bin")));
+			}
+		}
+
+		[Fact]
 		public void SenderOfMissingFileEndsAfterHandshake()
 		{
 			TextWriter console = Console.Out;
