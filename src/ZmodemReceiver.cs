@@ -7,7 +7,7 @@ using Microsoft.SPOT;
 namespace ELRARIO.FileTransfer
 {
 	/// <summary>
-	/// Reeceiver code for the zmodem file transfer.
+	/// Receiver code for the zmodem file transfer.
 	/// </summary>
 	public class ZmodemReceiver: Zmodem
 	{
@@ -907,7 +907,7 @@ nxthdr:
 		}
 		
 		/// <summary>
-		/// there is no need to use anything but zmodem. The original co9de had this function, this is not used or tested.
+		/// there is no need to use anything but zmodem. The original code had this function, this is not used or tested.
 		/// </summary>
 		int wcreceive()
 		{
@@ -922,7 +922,7 @@ nxthdr:
 		private ushort MAX_TXFRAME = 1024;		
 
 
-		// zmodem timeout is a little long. much longer on send than receieve because of retries
+		// zmodem timeout is a little long. much longer on send than receive because of retries
 		private int zrTimeout=2;	/* default receive timeout */
 
 		private byte tryzhdrtype = ZRINIT;
