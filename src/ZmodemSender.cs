@@ -100,8 +100,8 @@ namespace ELRARIO.FileTransfer
                     {
                         Debug.Print("Got ZRINIT Message.");
                         // The ZSINIT data subpacket carries the single byte "0".
-                        byte[] fname = Encoding.UTF8.GetBytes("0");
-                        if (sendZSInit(ref fname, (ushort)fname.Length) == 0)
+                        byte[] attn = Encoding.UTF8.GetBytes("0");
+                        if (sendZSInit(ref attn, (ushort)attn.Length) == 0)
                         {
                             this.inTransfer = true;
                             Debug.Print("Got ACK to our ZSINIT");
@@ -261,7 +261,7 @@ namespace ELRARIO.FileTransfer
                     return false;
             }
         }
-        private int sendZSInit(ref byte[] fname, ushort fname_len)
+        private int sendZSInit(ref byte[] attn, ushort attn_len)
         {
             int status;
             uint rxpos = 0;
@@ -276,12 +276,12 @@ namespace ELRARIO.FileTransfer
                     Txhdr[ZF0] |= TESCCTL;
                     zshhdr(this.sPort, Zmodem.ZSINIT, ref Txhdr);
                     // The data subpacket after a hex header carries a CRC-16.
-                    zsdata(this.sPort, ref fname, fname_len, ZCRCW);
+                    zsdata(this.sPort, ref attn, attn_len, ZCRCW);
                 }
                 else
                 {
                     zsbhdr(this.sPort, Zmodem.ZSINIT, ref Txhdr);
-                    ZSDATA(ref fname, fname_len, ZCRCW);
+                    ZSDATA(ref attn, attn_len, ZCRCW);
                 }
 
                 status = zgethdr(this.sPort, ref Zmodem.Rxhdr, 0, ref rxpos);
