@@ -142,7 +142,7 @@ namespace ELRARIO.FileTransfer
 
 					}
 				case STATES.RECVFILE:
-					if(rzfiles(ref zi) == -1)
+					if(rzfiles(ref zi) == ERROR)
 					{
 						return(false);
 					}
@@ -162,7 +162,7 @@ namespace ELRARIO.FileTransfer
 			int c = rzfile(ref zm);
 			switch(c)
 			{
-				case -1:
+				case ERROR:
 					// The session ends here, so the file is closed with what was written to it.
 					if (zm.fs != null)
 						zm.fs.Close();
@@ -645,14 +645,14 @@ nxthdr:
 						case ZF1_ZMCRC:
 							switch(do_crc_check(ref zm, 0))
 							{
-								case 1: //local and remote files are the same.
+								case ZCRC_EQUAL: //local and remote files are the same.
 									Debug.Print("Skipping, CRC match on local and remote files.");
 									return -1;
-								case 0: //local and remote files are different.
+								case ZCRC_DIFFERS: //local and remote files are different.
 									openmode = FileMode.Create;
 									Debug.Print("CRC Mismatch, redownloading entire file.");
 									break;
-								case -1: //error
+								case ERROR:
 									return -1;
 							}
 							break;
@@ -725,14 +725,14 @@ nxthdr:
 					{
 						switch(lCRCResult = do_crc_check(ref zm,zm.fs.Length))
 						{
-							case -1:
+							case ERROR:
 								zm.fs.Close();
 								zm.fs = null;
 								return (0xc);
-							case 0:	// CRCs don't match
+							case ZCRC_DIFFERS:	// CRCs don't match
 								update = false;
 								break;
-							case 1: // CRCs match
+							case ZCRC_EQUAL: // CRCs match
 								break;
 						}
 					}
@@ -802,7 +802,7 @@ nxthdr:
 
 			// if caller did not specify how many bytes to test, test the entire file
 			if (check_bytes == 0 && bytesTotal != zm.bytes_total) {
-				return 0;		//for speed return immediately if not the same size
+				return ZCRC_DIFFERS;		//for speed return immediately if not the same size
 			}
 			
 			//check for readability
@@ -818,7 +818,7 @@ nxthdr:
 			}
 			catch
 			{
-				return -1;
+				return ERROR;
 			}
 			{
 				l = check_bytes;
@@ -854,21 +854,21 @@ nxthdr:
 							switch (n1)
 							{
 								case ZFIN:
-									return -1;
+									return ERROR;
 
 								case ZRINIT:
-									return (-1);
+									return (ERROR);
 
 								case ZCAN:
 									Debug.Print("do_crc_check(): got ZCAN\r\n");
-									return -1;
+									return ERROR;
 
 								case ZCRC:
 									if (rcrc != crc)
 									{
-										return (0);	/* CRC's don't match, downloaded file needs to be updated */
+										return (ZCRC_DIFFERS);	/* CRC's don't match, downloaded file needs to be updated */
 									} else {
-										return (1);
+										return (ZCRC_EQUAL);
 									}
 							}
 							// A timeout or any other header ends this wait, and the request is sent again.

@@ -344,7 +344,7 @@ namespace ELRARIO.FileTransfer
             // This is the file's modification time in whole seconds since the Unix epoch. Ticks
             // are 100 ns, so 10,000,000 ticks make one second. For example, one day after the
             // epoch gives 86400.
-            long modtime = (long)((fi.LastWriteTimeUtc.Subtract(epoch).Ticks) / 10000000);
+            long modtime = (long)((fi.LastWriteTimeUtc.Subtract(epoch).Ticks) / TimeSpan.TicksPerSecond);
 
             do
             {
@@ -368,7 +368,7 @@ namespace ELRARIO.FileTransfer
                 Array.Copy(tmp, fname, tmp.Length);
                 Debug.Print("Sending ZDATA with string: " + sb.ToString());
                 // The ZFILE subpacket must fit in one 1024-byte frame.
-                if (fname.Length > 1024)
+                if (fname.Length > MAX_TXFRAME)
                 {
                     Debug.Print("sendZFile(): File string is too long. Aborting");
                     return -1;
