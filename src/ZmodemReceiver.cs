@@ -224,7 +224,7 @@ nxthdr:
 				case ZEOF:
 					// A ZEOF whose offset differs from the bytes written is ignored, and the loop
 					// waits for the next header rather than closing a short file.
-					if (rclhdr (ref Rxhdr) != (long)zm.bytes_received) {
+					if (rclhdr (ref Rxhdr) != zm.bytes_received) {
 						errors = 0;
 						goto nxthdr;
 					}
@@ -461,7 +461,7 @@ nxthdr:
 				return -1;
 			}
 
-			zm.fname = new StringBuilder().Clear().Append(filePrefix).Append(name).ToString();
+			zm.fname = new StringBuilder().Append(filePrefix).Append(name).ToString();
 
 			Debug.Print("Receiving File: " + zm.fname + "\r\n");
 
@@ -716,14 +716,13 @@ nxthdr:
 				if(zm.fs != null)
 				{
 					bool update=true;
-					int lCRCResult;
 					
 					// With CRC management, the sender's CRC of the first fs.Length bytes must
 					// match the local file before the resume offset is kept; on a mismatch the
 					// transfer restarts at zero.
 					if (zmanag == ZF1_ZMCRC)
 					{
-						switch(lCRCResult = do_crc_check(ref zm,zm.fs.Length))
+						switch(do_crc_check(ref zm,zm.fs.Length))
 						{
 							case ERROR:
 								zm.fs.Close();
@@ -745,13 +744,13 @@ nxthdr:
 					// Resume restarts on a 1024-byte boundary below the local length, so a partly
 					// written last block is sent again; e.g. a local length of 5000 resumes at
 					// 4096 (5000 & ~1023).
-					zm.bytes_skipped = (uint)(((long)zm.fs.Length) & ~1023L);
+					zm.bytes_skipped = (uint)(zm.fs.Length & ~1023L);
 				
 					if (update)
 					{
 						try
 						{
-							zm.fs.Seek((Int64)zm.bytes_skipped, SeekOrigin.Begin);
+							zm.fs.Seek(zm.bytes_skipped, SeekOrigin.Begin);
 						}
 						catch
 						{
@@ -844,13 +843,10 @@ nxthdr:
 					stohdr((uint)check_bytes);
 					zshhdr(sPort, ZCRC, ref Txhdr);
 					{
-						uint tmptmp_rxpos;
 						while(n < 3)
 						{
-							tmptmp_rxpos = 0;
-															
-							n1 = zgethdr(sPort, ref Rxhdr, 0, ref tmptmp_rxpos);
-							rcrc = tmptmp_rxpos;
+							rcrc = 0;
+							n1 = zgethdr(sPort, ref Rxhdr, 0, ref rcrc);
 							switch (n1)
 							{
 								case ZFIN:

@@ -77,10 +77,10 @@ namespace ELRARIO.FileTransfer
             blklen = 128;
             blkopt = 0;
             Wantfcs32 = true;
-            Lzconv = (byte)0;
-            Lzmanag = (byte)0;
-            Lztrans = (byte)0;
-            Lskipnocor = (byte)0;
+            Lzconv = 0;
+            Lzmanag = 0;
+            Lztrans = 0;
+            Lskipnocor = 0;
             Init(false);
         }
 
@@ -216,7 +216,7 @@ namespace ELRARIO.FileTransfer
                     if (Rxbuflen > 0)
                         rxBuffIsSet = true;
                     if ((Rxflags & CANOVIO) != CANOVIO)
-                        Txwindow = (ushort)0;			/* Disable Tx window */
+                        Txwindow = 0;			/* Disable Tx window */
 
                     // The two clamps below leave Rxbuflen between 32 and Tframlen (1024). Rxbuflen
                     // also serves as the per-frame read size in sendFData.
@@ -339,12 +339,11 @@ namespace ELRARIO.FileTransfer
             int status;
             uint rxpos = 0;
             StringBuilder sb = new StringBuilder();
-            StringBuilder mode = new StringBuilder();
 
             // This is the file's modification time in whole seconds since the Unix epoch. Ticks
             // are 100 ns, so 10,000,000 ticks make one second. For example, one day after the
             // epoch gives 86400.
-            long modtime = (long)((fi.LastWriteTimeUtc.Subtract(epoch).Ticks) / TimeSpan.TicksPerSecond);
+            long modtime = fi.LastWriteTimeUtc.Subtract(epoch).Ticks / TimeSpan.TicksPerSecond;
 
             do
             {
@@ -356,7 +355,7 @@ namespace ELRARIO.FileTransfer
                 if (Lskipnocor > 0)
                     Zmodem.Txhdr[ZF2] |= ZMSKNOLOC;
                 Zmodem.Txhdr[ZF1] = Lztrans;
-                Zmodem.Txhdr[ZF0] = (byte)0;
+                Zmodem.Txhdr[ZF0] = 0;
                 zsbhdr(this.sPort, Zmodem.ZFILE, ref Zmodem.Txhdr);
 
                 sb.Clear();
@@ -481,7 +480,7 @@ namespace ELRARIO.FileTransfer
             if (rxpos != bytes_sent)
             {
                 Debug.Print("sendFData(): Jumping (missed pckt or resume)");
-                this.bytes_sent = (uint)rxpos;
+                this.bytes_sent = rxpos;
             }
             thisblklen = fs.Read(txbuff, 0, Rxbuflen);
             if (thisblklen == 0)
