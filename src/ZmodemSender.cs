@@ -3,7 +3,6 @@ using System.Text;
 using System.IO.Ports;
 using System.IO;
 using Microsoft.SPOT;
-using Microsoft.SPOT.IO;
 
 namespace ELRARIO.FileTransfer
 {

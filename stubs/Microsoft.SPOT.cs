@@ -1,6 +1,5 @@
 // Stand-in for the .NET Micro Framework device runtime (Microsoft.SPOT), which is not
-// available off the device. Debug.Print writes its text to the console, and
-// Microsoft.SPOT.IO is only here because the library names it in a using directive.
+// available off the device. Debug.Print writes its text to the console.
 using System;
 
 namespace Microsoft.SPOT
@@ -12,8 +11,4 @@ namespace Microsoft.SPOT
 			Console.WriteLine(text);
 		}
 	}
-}
-
-namespace Microsoft.SPOT.IO
-{
 }
